@@ -1,0 +1,54 @@
+using System.Text;
+using System.Security.Cryptography;
+using System;
+using System.Windows.Forms;
+
+namespace FloatingCamera
+{
+    public class Encryption
+    {
+        private static string DES_KEY = "PLACEHOLDERKEY16";
+
+
+        /// <summary>
+
+        /// encrypt text using Triple DES with the key defined above.
+
+        /// </summary>
+        public static byte[] EncryptText(string text)
+        {
+            byte[] buffer = ASCIIEncoding.UTF8.GetBytes(text);
+            byte[] DESKeyBytes = ASCIIEncoding.UTF8.GetBytes(DES_KEY);
+            TripleDESCryptoServiceProvider DES = new TripleDESCryptoServiceProvider();
+            DES.Key = DESKeyBytes;
+            DES.Mode = CipherMode.ECB;
+            DES.Padding = PaddingMode.PKCS7;
+
+            ICryptoTransform DESEncrypt = DES.CreateEncryptor();
+
+            byte[] Buffer = DESEncrypt.TransformFinalBlock(buffer, 0, buffer.Length);
+            DES.Clear();
+
+            return Buffer;
+        }
+
+        /// <summary>
+        /// decrypt text using Triple DES with the key defined above.
+        /// </summary>
+        public static string DecryptText(byte[] encryptedText)
+        {
+            byte[] DESKeyBytes = ASCIIEncoding.UTF8.GetBytes(DES_KEY);
+            TripleDESCryptoServiceProvider DES = new TripleDESCryptoServiceProvider();
+            DES.Key = DESKeyBytes;
+            DES.Mode = CipherMode.ECB;
+            DES.Padding = PaddingMode.PKCS7;
+
+            ICryptoTransform DESDecrypt = DES.CreateDecryptor();
+
+            byte[] Buffer = DESDecrypt.TransformFinalBlock(encryptedText, 0, encryptedText.Length);
+            DES.Clear();
+
+            return ASCIIEncoding.UTF8.GetString(Buffer);
+        }
+    }
+}
