@@ -297,8 +297,10 @@ namespace FloatingCamera
             // Set initial video rectangle
             _previewControl_SizeChanged(null, null);
 
-            Marshal.ReleaseComObject(captureGraphBuilder2);
-            Marshal.ReleaseComObject(sampleGrabber);
+            if (Marshal.IsComObject(captureGraphBuilder2))
+                Marshal.ReleaseComObject(captureGraphBuilder2);
+            if (Marshal.IsComObject(sampleGrabber))
+                Marshal.ReleaseComObject(sampleGrabber);
             
 
             // Run the graph
@@ -363,7 +365,8 @@ namespace FloatingCamera
 
             if (_graphBuilder != null)
             {
-                Marshal.ReleaseComObject(_graphBuilder);
+                if (Marshal.IsComObject(_graphBuilder))
+                    Marshal.ReleaseComObject(_graphBuilder);
                 _graphBuilder = null;
             }
 
@@ -373,7 +376,8 @@ namespace FloatingCamera
 
             if (_videoDeviceFilter != null)
             {
-                Marshal.ReleaseComObject(_videoDeviceFilter);
+                if (Marshal.IsComObject(_videoDeviceFilter))
+                    Marshal.ReleaseComObject(_videoDeviceFilter);
                 _videoDeviceFilter = null;
             }
         }
