@@ -519,7 +519,16 @@ namespace FloatingCamera
         {
             try
             {
-                Bitmap frame = new Bitmap(_videoWidth, _videoHeight, _videoWidth * 3, PixelFormat.Format24bppRgb, pBuffer);
+                // the frame is copied in from the buffer and back out at the end, since Mono's GDI+ cannot wrap a 24-bit buffer
+                Rectangle frameRect = new Rectangle(0, 0, _videoWidth, _videoHeight);
+                BitmapData buffer = new BitmapData();
+                buffer.Width = _videoWidth;
+                buffer.Height = _videoHeight;
+                buffer.Stride = _videoWidth * 3;
+                buffer.PixelFormat = PixelFormat.Format24bppRgb;
+                buffer.Scan0 = pBuffer;
+                Bitmap frame = new Bitmap(_videoWidth, _videoHeight, PixelFormat.Format24bppRgb);
+                frame.UnlockBits(frame.LockBits(frameRect, ImageLockMode.WriteOnly | ImageLockMode.UserInputBuffer, PixelFormat.Format24bppRgb, buffer));
                 Graphics g = Graphics.FromImage(frame);
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -574,6 +583,8 @@ namespace FloatingCamera
 
                 tframe.Dispose();
                 g.Dispose();
+                frame.UnlockBits(frame.LockBits(frameRect, ImageLockMode.ReadOnly | ImageLockMode.UserInputBuffer, PixelFormat.Format24bppRgb, buffer));
+                frame.Dispose();
             }
             catch (Exception)
             {

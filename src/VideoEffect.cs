@@ -38,7 +38,8 @@ namespace FloatingCamera
     {
         public override Bitmap ProcessFrame(Bitmap frame)
         {
-            Bitmap copy = new Bitmap(frame);
+            // a clone, since Mono's GDI+ does not flip a bitmap that has been drawn on
+            Bitmap copy = (Bitmap)frame.Clone();
             copy.RotateFlip(RotateFlipType.RotateNoneFlipX);
             return copy;
         }
@@ -48,7 +49,8 @@ namespace FloatingCamera
     {
         public override Bitmap ProcessFrame(Bitmap frame)
         {
-            Bitmap copy = new Bitmap(frame);
+            // a clone, since Mono's GDI+ does not flip a bitmap that has been drawn on
+            Bitmap copy = (Bitmap)frame.Clone();
             copy.RotateFlip(RotateFlipType.Rotate180FlipX);
             return copy;
         }
