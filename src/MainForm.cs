@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
+using FloatingCamera.Properties;
 
 namespace FloatingCamera
 {
@@ -42,14 +43,27 @@ namespace FloatingCamera
         {
             base.OnLoad(e);
 
+            // camera, format and effects of the last time, if any
+            Settings settings = Settings.Default;
+            if (settings.Effects != null)
+                _videoDevice.Effects = settings.Effects;
+
             List<string> names = VideoDevice.GetVideoDeviceNames();
-            if (names.Count > 0)
+            if (settings.VideoDeviceName != null)
+                StartPreview(settings.VideoDeviceName, settings.VideoProperties);
+            else if (names.Count > 0)
                 StartPreview(names[0], null);
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             _videoDevice.CloseInterfaces();
+
+            Settings.Default.VideoDeviceName = _videoDeviceName;
+            Settings.Default.VideoProperties = _videoProperties;
+            Settings.Default.Effects = _videoDevice.Effects;
+            Settings.Default.Save();
+
             base.OnFormClosed(e);
         }
 

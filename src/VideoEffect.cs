@@ -20,7 +20,7 @@ namespace FloatingCamera
 
         public static VideoEffect Deserialize(string str)
         {
-            return null;
+            return (VideoEffect)Activator.CreateInstance(Type.GetType(typeof(VideoEffect).Namespace + "." + str));
         }
     }
 
