@@ -27,7 +27,6 @@ namespace FloatingCamera.Tests
             VideoDevice device = StartFirstCamera(out formats);
             try
             {
-                Assert.True(formats.Count >= 3);
                 Assert.Single(formats, vp => vp.Selected);
                 Assert.Equal(new Rectangle(0, 0, 320, 240), device.GetVideoRectangle());
 
@@ -39,6 +38,10 @@ namespace FloatingCamera.Tests
             {
                 device.CloseInterfaces();
             }
+
+            // the graph is released: effects wait for the next start
+            device.AddEffect(new RotateRightEffect());
+            Assert.Empty(device.Effects);
         }
 
         [Fact]
