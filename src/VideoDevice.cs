@@ -196,8 +196,15 @@ namespace FloatingCamera
                 foreach (VideoEffect op in _effects)
                 {
                     effect = op as VideoEffect;
-                    Bitmap t = effect.ProcessFrame(temp);
-                    temp.Dispose();
+                    Bitmap t;
+                    try
+                    {
+                        t = effect.ProcessFrame(temp);
+                    }
+                    finally
+                    {
+                        temp.Dispose();
+                    }
                     temp = t;
                 }
             }
@@ -517,6 +524,8 @@ namespace FloatingCamera
 
         public int BufferCB(double SampleTime, IntPtr pBuffer, int BufferLen)
         {
+            Bitmap frame = null, tframe = null;
+            Graphics g = null;
             try
             {
                 // the frame is copied in from the buffer and back out at the end, since Mono's GDI+ cannot wrap a 24-bit buffer
@@ -527,14 +536,14 @@ namespace FloatingCamera
                 buffer.Stride = _videoWidth * 3;
                 buffer.PixelFormat = PixelFormat.Format24bppRgb;
                 buffer.Scan0 = pBuffer;
-                Bitmap frame = new Bitmap(_videoWidth, _videoHeight, PixelFormat.Format24bppRgb);
+                frame = new Bitmap(_videoWidth, _videoHeight, PixelFormat.Format24bppRgb);
                 frame.UnlockBits(frame.LockBits(frameRect, ImageLockMode.WriteOnly | ImageLockMode.UserInputBuffer, PixelFormat.Format24bppRgb, buffer));
-                Graphics g = Graphics.FromImage(frame);
+                g = Graphics.FromImage(frame);
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 g.CompositingMode = CompositingMode.SourceOver;
 
-                Bitmap tframe = new Bitmap(frame);
+                tframe = new Bitmap(frame);
                 lock (_effects)
                 {
                     VideoEffect effect;
@@ -588,6 +597,13 @@ namespace FloatingCamera
             }
             catch (Exception)
             {
+                // an effect that fails leaves the frame as it came, and what was made for it is released all the same
+                if (tframe != null)
+                    tframe.Dispose();
+                if (g != null)
+                    g.Dispose();
+                if (frame != null)
+                    frame.Dispose();
             }
             return 0;
         }

@@ -80,6 +80,21 @@ namespace FloatingCamera.Tests
             return new int[] { pixels[i + 2], pixels[i + 1], pixels[i] };
         }
 
+        private class SeenCrop : CropEffect
+        {
+            public Bitmap Seen;
+
+            public SeenCrop()
+                : base(0.5f, 0.5f, 0.0001f, 0.0001f)
+            { }
+
+            public override Bitmap ProcessFrame(Bitmap frame)
+            {
+                Seen = frame;
+                return base.ProcessFrame(frame);
+            }
+        }
+
         [Fact]
         public void EffectsApplyToEveryFrame()
         {
@@ -111,6 +126,13 @@ namespace FloatingCamera.Tests
                 Assert.NotEqual(black, Quarter(shaded, 640, 480, 0, 0));
                 Assert.Equal(black, Quarter(shaded, 640, 480, 1, 0));
                 Assert.Equal(red, Quarter(shaded, 640, 480, 0, 1));
+
+                // a crop that rounds to no pixel fails, and the frames it was given are released all the same
+                SeenCrop crop = new SeenCrop();
+                device.AddEffect(crop);
+                Assert.Throws<ArgumentException>(() => crop.Seen.Width);
+                BufferCB(device, frame);
+                Assert.Throws<ArgumentException>(() => crop.Seen.Width);
             }
             finally
             {
