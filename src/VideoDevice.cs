@@ -106,21 +106,20 @@ namespace FloatingCamera
         {
             try
             {
-                double previewAspectRatio = (double)_previewControl.Width / (double)_previewControl.Height;
-                double videoAspectRatio = _videoAspectRatio;
+                double previewAspectRatio = (double)_previewControl.Width / _previewControl.Height;
 
                 int tx = 0, ty = 0;
                 int tw = _previewControl.Width;
                 int th = _previewControl.Height;
 
-                if (videoAspectRatio > previewAspectRatio)
+                if (_videoAspectRatio > previewAspectRatio)
                 {
-                    th = (int)(tw / videoAspectRatio);
+                    th = (int)(tw / _videoAspectRatio);
                     ty = (_previewControl.Height - th) / 2;
                 }
                 else
                 {
-                    tw = (int)(th * videoAspectRatio);
+                    tw = (int)(th * _videoAspectRatio);
                     tx = (_previewControl.Width - tw) / 2;
                 }
 
@@ -192,10 +191,8 @@ namespace FloatingCamera
             Bitmap temp = new Bitmap(_videoWidth, _videoHeight);
             lock (_effects)
             {
-                VideoEffect effect;
-                foreach (VideoEffect op in _effects)
+                foreach (VideoEffect effect in _effects)
                 {
-                    effect = op as VideoEffect;
                     Bitmap t;
                     try
                     {
@@ -209,7 +206,7 @@ namespace FloatingCamera
                 }
             }
 
-            _videoAspectRatio = (double)temp.Width / (double)temp.Height;
+            _videoAspectRatio = (double)temp.Width / temp.Height;
             temp.Dispose();
             _previewControl_SizeChanged(null, null);
         }
@@ -519,7 +516,6 @@ namespace FloatingCamera
             mt.subType = MediaSubType.RGB24;
             mt.formatType = FormatType.VideoInfo;
             sampleGrabber.SetMediaType(mt);
-            return;
         }
 
         public int BufferCB(double SampleTime, IntPtr pBuffer, int BufferLen)
@@ -546,10 +542,8 @@ namespace FloatingCamera
                 tframe = new Bitmap(frame);
                 lock (_effects)
                 {
-                    VideoEffect effect;
-                    foreach (VideoEffect op in _effects)
+                    foreach (VideoEffect effect in _effects)
                     {
-                        effect = op as VideoEffect;
                         Bitmap t = effect.ProcessFrame(tframe);
                         tframe.Dispose();
                         tframe = t;
