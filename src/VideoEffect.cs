@@ -82,7 +82,7 @@ namespace FloatingCamera
 
             Rectangle dstRect = new Rectangle(0, 0, cropPx.Width, cropPx.Height);
             Bitmap croppedFrame = new Bitmap(dstRect.Width, dstRect.Height);
-            System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(croppedFrame);
+            Graphics g = Graphics.FromImage(croppedFrame);
             g.DrawImage(frame, dstRect, cropPx, GraphicsUnit.Pixel);
             g.Dispose();
 
