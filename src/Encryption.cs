@@ -9,16 +9,13 @@ namespace FloatingCamera
     {
         private static string DES_KEY = "PLACEHOLDERKEY16";
 
-
         /// <summary>
-
         /// encrypt text using Triple DES with the key defined above.
-
         /// </summary>
         public static byte[] EncryptText(string text)
         {
-            byte[] buffer = ASCIIEncoding.UTF8.GetBytes(text);
-            byte[] DESKeyBytes = ASCIIEncoding.UTF8.GetBytes(DES_KEY);
+            byte[] buffer = Encoding.UTF8.GetBytes(text);
+            byte[] DESKeyBytes = Encoding.UTF8.GetBytes(DES_KEY);
             TripleDESCryptoServiceProvider DES = new TripleDESCryptoServiceProvider();
             DES.Key = DESKeyBytes;
             DES.Mode = CipherMode.ECB;
@@ -26,10 +23,10 @@ namespace FloatingCamera
 
             ICryptoTransform DESEncrypt = DES.CreateEncryptor();
 
-            byte[] Buffer = DESEncrypt.TransformFinalBlock(buffer, 0, buffer.Length);
+            byte[] encrypted = DESEncrypt.TransformFinalBlock(buffer, 0, buffer.Length);
             DES.Clear();
 
-            return Buffer;
+            return encrypted;
         }
 
         /// <summary>
@@ -37,7 +34,7 @@ namespace FloatingCamera
         /// </summary>
         public static string DecryptText(byte[] encryptedText)
         {
-            byte[] DESKeyBytes = ASCIIEncoding.UTF8.GetBytes(DES_KEY);
+            byte[] DESKeyBytes = Encoding.UTF8.GetBytes(DES_KEY);
             TripleDESCryptoServiceProvider DES = new TripleDESCryptoServiceProvider();
             DES.Key = DESKeyBytes;
             DES.Mode = CipherMode.ECB;
@@ -45,10 +42,10 @@ namespace FloatingCamera
 
             ICryptoTransform DESDecrypt = DES.CreateDecryptor();
 
-            byte[] Buffer = DESDecrypt.TransformFinalBlock(encryptedText, 0, encryptedText.Length);
+            byte[] decrypted = DESDecrypt.TransformFinalBlock(encryptedText, 0, encryptedText.Length);
             DES.Clear();
 
-            return ASCIIEncoding.UTF8.GetString(Buffer);
+            return Encoding.UTF8.GetString(decrypted);
         }
     }
 }
